@@ -97,7 +97,11 @@ public class Lobby : NetworkBehaviour
         // the host handlers.
         if(isServer) { return; }
         // gameMode is used directly as an index, so every GameMode value needs a matching entry in
-        // gameModeActives.
+        // gameModeActives. Exactly the host's mode stays marked, as in SelectModeRPC.
+        for (int i = 0; i < gameModeActives.Length; i++)
+        {
+            gameModeActives[i].SetActive(false);
+        }
         gameModeActives[(int)_setting.gameMode].SetActive(true);
         subsToggle.isOn = _setting.substantiveErlaubt;
         verbToggle.isOn = _setting.verbenErlaubt;
