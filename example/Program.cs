@@ -115,9 +115,10 @@ public static class Program {
         net.AddComponent<NetworkManager>().onlineScene = "Game";
         GameObject manager = Obj("Manager");
         manager.tag = "Manager";
-        Set(manager.AddComponent<MainMenue>(), "steamLobby", net.AddComponent<SteamLobby>(), "playerNameInput", Field("playerNameInput", manager),
-            "versionTxt", Text("versionTxt", manager), "loadingScreen", Text("loadingScreen", manager, "Lädt...").gameObject);
-        Named(Machine.Current, "loadingScreen").SetActive(false);
+        GameObject loadingScreen = Text("loadingScreen", manager, "Lädt...").gameObject;
+        loadingScreen.SetActive(false);
+        Set(manager.AddComponent<MainMenue>(), "steamLobby", net.AddComponent<SteamLobby>(), "loadingScreen", loadingScreen,
+            "playerNameInput", Field("playerNameInput", manager), "versionTxt", Text("versionTxt", manager));
         Text("hostBtn", manager, "Lobby erstellen");
     }
 
