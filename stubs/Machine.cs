@@ -31,7 +31,8 @@ public class Machine {
         try { _action(); } finally { Current = previous; }
     }
 
-    public T Find<T>() => Objects.SelectMany(g => g.components).OfType<T>().FirstOrDefault();
+    public T Find<T>() where T : Component => (T)Find(typeof(T));
+    internal Component Find(Type _type) => Objects.SelectMany(g => g.components).FirstOrDefault(_type.IsInstanceOfType);
 
     public static void Reset() {
         All.Clear();

@@ -72,7 +72,7 @@ namespace Mirror {
         public static void Pump() {
             while (queue.TryDequeue(out var message)) {
                 message.to.Run(() => {
-                    object target = message.to.Objects.SelectMany(g => g.components).FirstOrDefault(c => c.GetType() == message.method.DeclaringType);
+                    Component target = message.to.Find(message.method.DeclaringType);
                     delivering = true;
                     try { message.method.Invoke(target, message.args); }
                     catch (TargetInvocationException e) { Debug.Log(e.InnerException); }
