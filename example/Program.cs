@@ -17,14 +17,16 @@ public static class Program {
     static readonly GameObject playerPunktePrefab = Script<PlayerPunkteObj>(new GameObject("PlayerPunkteObj"), "playerName", "playerPunkte", "playerAddPunkte").gameObject;
     static readonly GameObject submitPrefab = Submission(new GameObject("SubmitObj")).gameObject;
     static Color[] colours; // index 0: no match; one per possible group
+    static int maxConnections; // the NetworkManager's, which is also the lobby's size
 
     public static void Main(string[] _args) {
-        Setup(_args.Length > 0 ? int.Parse(_args[0]) : 2);
+        Setup(_args.Length > 0 ? int.Parse(_args[0]) : 2, _args.Length > 1 ? int.Parse(_args[1]) : 100);
         for (string line; (line = Console.ReadLine()) != null;) { Console.Write(Command(line)); }
     }
 
-    public static void Setup(int _players) {
+    public static void Setup(int _players, int _maxConnections = 100) {
         Machine.Reset();
+        maxConnections = _maxConnections;
         Machine.Scenes["Menu"] = BuildMenu;
         Machine.Scenes["Game"] = BuildGame;
         colours = Enumerable.Range(0, 1 + _players / 2).Select(i => new Color(1f / (i + 1), 1, 1)).ToArray();
@@ -112,7 +114,7 @@ public static class Program {
     static void BuildMenu() {
         GameObject net = Obj("NetworkManager");
         UnityEngine.Object.DontDestroyOnLoad(net);
-        net.AddComponent<NetworkManager>().onlineScene = "Game";
+        Set(net.AddComponent<NetworkManager>(), "onlineScene", "Game", "maxConnections", maxConnections);
         GameObject manager = Obj("Manager");
         manager.tag = "Manager";
         GameObject loadingScreen = Text("loadingScreen", manager, "Lädt...").gameObject;

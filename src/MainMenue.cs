@@ -33,7 +33,7 @@ public class MainMenue : MonoBehaviour
         try
         {
             // This catches only synchronous failures. Steam reports lobby creation later in a
-            // callback, and a failure there leaves the loading screen shown.
+            // callback, and SteamLobby hides the loading screen on a failure there.
             steamLobby.HostLobby();
         }
         catch
@@ -45,5 +45,10 @@ public class MainMenue : MonoBehaviour
     public void JoinLobby()
     {
         loadingScreen.SetActive(true);
+    }
+
+    public void LobbyFailed()
+    {
+        loadingScreen.SetActive(false);
     }
 }

@@ -47,7 +47,11 @@ public class SteamLobby : MonoBehaviour
 
     private void OnLobbyCreated(LobbyCreated_t _callback)
     {
-        if(_callback.m_eResult != EResult.k_EResultOK) { return; }
+        if(_callback.m_eResult != EResult.k_EResultOK)
+        {
+            GameObject.FindGameObjectWithTag("Manager").GetComponent<MainMenue>().LobbyFailed();
+            return;
+        }
 
         Debug.Log("Lobby Created");
         // The host starts Mirror before publishing its Steam ID as the address. Joiners read that
@@ -66,6 +70,12 @@ public class SteamLobby : MonoBehaviour
 
     private void OnLobbyEntered(LobbyEnter_t _callback)
     {
+        // A full or vanished lobby refuses entry, and the joiner stays in the menu.
+        if(_callback.m_EChatRoomEnterResponse != (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess)
+        {
+            GameObject.FindGameObjectWithTag("Manager").GetComponent<MainMenue>().LobbyFailed();
+            return;
+        }
         CurrentLobbyID = _callback.m_ulSteamIDLobby;
 
         // The host also receives LobbyEnter for its own lobby. It must not start a client as well.

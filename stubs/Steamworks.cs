@@ -10,10 +10,11 @@ namespace Steamworks {
     public enum EResult { k_EResultOK = 1 }
     public enum ELobbyType { k_ELobbyTypePublic = 2 }
     public enum ELobbyDistanceFilter { k_ELobbyDistanceFilterDefault = 1 }
+    public enum EChatRoomEnterResponse { k_EChatRoomEnterResponseSuccess = 1, k_EChatRoomEnterResponseFull = 4 }
 
     public struct LobbyCreated_t { public EResult m_eResult; public ulong m_ulSteamIDLobby; }
     public struct GameLobbyJoinRequested_t { public CSteamID m_steamIDLobby; }
-    public struct LobbyEnter_t { public ulong m_ulSteamIDLobby; }
+    public struct LobbyEnter_t { public ulong m_ulSteamIDLobby; public uint m_EChatRoomEnterResponse; }
     public struct LobbyMatchList_t { public uint m_nLobbiesMatching; }
     public struct LobbyDataUpdate_t { }
 
@@ -40,19 +41,23 @@ namespace Steamworks {
         internal class Lobby {
             public readonly List<ulong> members = new();
             public readonly Dictionary<string, string> data = new();
+            public int maxMembers;
         }
         internal static readonly Dictionary<ulong, Lobby> lobbies = new();
 
         public static void CreateLobby(ELobbyType _type, int _maxMembers) {
             ulong id = 109775240917000001 + (ulong)lobbies.Count;
-            lobbies[id] = new Lobby();
+            lobbies[id] = new Lobby { maxMembers = _maxMembers };
             Callback<LobbyCreated_t>.Post(Machine.Current, new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = id });
             JoinLobby(new CSteamID(id));
         }
 
+        // A full lobby refuses entry.
         public static void JoinLobby(CSteamID _lobby) {
-            lobbies[_lobby.m_SteamID].members.Add(Machine.Current.SteamID);
-            Callback<LobbyEnter_t>.Post(Machine.Current, new LobbyEnter_t { m_ulSteamIDLobby = _lobby.m_SteamID });
+            Lobby lobby = lobbies[_lobby.m_SteamID];
+            EChatRoomEnterResponse response = lobby.members.Count < lobby.maxMembers ? EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess : EChatRoomEnterResponse.k_EChatRoomEnterResponseFull;
+            if (response == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess) { lobby.members.Add(Machine.Current.SteamID); }
+            Callback<LobbyEnter_t>.Post(Machine.Current, new LobbyEnter_t { m_ulSteamIDLobby = _lobby.m_SteamID, m_EChatRoomEnterResponse = (uint)response });
         }
 
         // Stands for an invite that the invitee accepts in Steam's overlay.

@@ -51,11 +51,16 @@ public class GameTests {
     }
 
     [Fact]
-    public void PlayerJoinsFromLobbyList() {
-        Program.Setup(2);
-        Run("1 name Anna", "2 name Ben", "1 host");
+    public void PlayerJoinsFromLobbyListUnlessItIsFull() {
+        Program.Setup(3, 2);
+        Run("1 name Anna", "2 name Ben", "3 name Cem", "1 host");
         Assert.Equal("0: Spieler 1's Lobby\n", Run("2 lobbies"));
         Assert.Equal("Anna,Ben", Players(Run("2 join 0", "2 show")));
+        Run("3 lobbies", "3 join 0");
+        string screen = Screen(3);
+        Assert.Contains("hostBtn", screen);
+        Assert.DoesNotContain("loadingScreen", screen);
+        Assert.Equal("Anna,Ben", Players(Screen(1)));
     }
 
     [Fact]
