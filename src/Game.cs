@@ -46,7 +46,6 @@ public class Game : NetworkBehaviour {
     [SerializeField] TMP_Text rundeEnd;
     [SerializeField] GameObject lobbyBtn;
 
-    int[] pointsPerGroup = { 0, 0, 1, 3, 6, 10, 15, 21 }; // Punkte für <Index> richtige, also 4 richtige = 6 Punkte
     int substantiveLength;
     int verbenLength;
     int adjektiveLength;
@@ -217,7 +216,7 @@ public class Game : NetworkBehaviour {
                     if (playersInGroups[i] < 2) { // keine weiteren Teams
                         break;
                     }
-                    newPoints[0] += pointsPerGroup[playersInGroups[i]];
+                    newPoints[0] += playersInGroups[i] * (playersInGroups[i] - 1) / 2; // Punkte für n richtige = Anzahl Paare, also 4 richtige = 6 Punkte
                 }
             } else {
                 for (int i = 0; i < anzPeople; i++) {

@@ -128,12 +128,13 @@ public class GameTests {
     [InlineData("a a a b", "+3")]
     [InlineData("a a b b", "+2")]
     [InlineData("a b c d", "+0")]
+    [InlineData("a a a a a a a a", "+28")]
     public void TeamPointsSumOverGroups(string _answers, string _addPoints) {
-        Lobby("Anna", "Ben", "Cem", "Dora");
         string[] answers = _answers.Split(' ');
+        Lobby(answers.Select((a, i) => "P" + i).ToArray());
         Run("1 start");
-        for (int i = 0; i < 4; i++) { Run($"{i + 1} submit {answers[i]}"); }
-        Assert.Contains("addPoints: " + _addPoints + "\n", Screen(4));
+        for (int i = 0; i < answers.Length; i++) { Run($"{i + 1} submit {answers[i]}"); }
+        Assert.Contains("addPoints: " + _addPoints + "\n", Screen(answers.Length));
     }
 
     [Fact]
