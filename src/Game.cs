@@ -67,9 +67,9 @@ public class Game : NetworkBehaviour {
     }
 
     void Start() {
-        substantiveLength = substantiveTxt.text.Split('\n').Length;
-        verbenLength = verbenTxt.text.Split('\n').Length;
-        adjektiveLength = adjektiveTxt.text.Split('\n').Length;
+        substantiveLength = substantiveTxt.text.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries).Length;
+        verbenLength = verbenTxt.text.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries).Length;
+        adjektiveLength = adjektiveTxt.text.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries).Length;
         nextBtn.SetActive(isServer);
         endGameBtn.SetActive(isServer);
     }
@@ -152,17 +152,17 @@ public class Game : NetworkBehaviour {
         int idx = Random.Range(0, total);
         if (setting.substantiveErlaubt) {
             if (idx < substantiveLength) {
-                return substantiveTxt.text.Split('\n')[idx];
+                return substantiveTxt.text.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries)[idx];
             }
             idx -= substantiveLength;
         }
         if (setting.verbenErlaubt) {
             if (idx < verbenLength) {
-                return verbenTxt.text.Split('\n')[idx];
+                return verbenTxt.text.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries)[idx];
             }
             idx -= verbenLength;
         }
-        return adjektiveTxt.text.Split('\n')[idx];
+        return adjektiveTxt.text.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries)[idx];
     }
 
 
