@@ -252,7 +252,7 @@ public class Game : NetworkBehaviour {
         if (setting.gameMode == GameMode.Team) {
             teamPoints += _playerPoints[0];
             points.text = teamPoints.ToString();
-            addPoints.text = "+" + (_playerPoints[0]).ToString();
+            addPoints.text = "+" + _playerPoints[0].ToString();
         }
 
         revealPanel.SetActive(true);

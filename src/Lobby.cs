@@ -85,7 +85,7 @@ public class Lobby : NetworkBehaviour
             else
             {
                 playerNames[i] = _playerNames[i];
-                playerItems[i].GetComponent<PlayerItem>().ChangeText(playerNames[i]);
+                playerItems[i].ChangeText(playerNames[i]);
             }
         }
         NewPlayerSettings(_setting);
@@ -119,7 +119,7 @@ public class Lobby : NetworkBehaviour
         if (_playerID < playerNames.Count)
         {
             playerNames[_playerID] = _name;
-            playerItems[_playerID].GetComponent<PlayerItem>().ChangeText(_name);
+            playerItems[_playerID].ChangeText(_name);
         }
         else
         {

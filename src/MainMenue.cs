@@ -16,7 +16,7 @@ public class MainMenue : MonoBehaviour
         PlayerNameChanged(_playerName);
         // A random ID is created once per install and kept across runs.
         if (!PlayerPrefs.HasKey("playerID")) { PlayerPrefs.SetInt("playerID", Random.Range(0, 1000000000)); }
-        versionTxt.text = "v" + Application.version.ToString();
+        versionTxt.text = "v" + Application.version;
     }
 
     public void PlayerNameChanged(string _name)
